@@ -315,7 +315,7 @@ namespace Luma.Setup.Mockup
             }
             else if (_paused && _hooked)
             {
-                SetActive(false);
+                SetActive(_active);
             }
 
             InvalidateVisual();
