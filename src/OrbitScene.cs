@@ -71,6 +71,11 @@ namespace Luma.Setup.Mockup
         private bool _paused;
         private bool _hooked;
         private double _time;
+        /// <summary>
+        /// Time weighted by energy, so a change of energy changes how fast the orbits turn without
+        /// jumping them to another angle.
+        /// </summary>
+        private double _spinTime;
         private double _intro;
         private double _accum;
         private string _stage = "welcome";
@@ -341,6 +346,7 @@ namespace Luma.Setup.Mockup
             _intro = 2;
             _time = 6.4;
             _energy = stage == "download" || stage == "verify" || stage == "install" ? 1.8 : 1;
+            _spinTime = _time * _energy;
             _arcVisibility = stage == "welcome" ? 0.35 : 1;
             _completion = stage == "done" ? 0.38 : -1;
             InvalidateVisual();
@@ -378,6 +384,7 @@ namespace Luma.Setup.Mockup
             // Exponential smoothing independent of frame rate: at dt = 1/120 each frame covers
             // about 2.9% of the gap to the target energy.
             _energy += (desiredEnergy - _energy) * (1 - Math.Exp(-dt * 3.5));
+            _spinTime += dt * _energy;
 
             double desiredArc = _stage == "welcome" ? 0.25 : 1.0;
             _arcVisibility += (desiredArc - _arcVisibility) * (1 - Math.Exp(-dt * 6));
@@ -477,7 +484,7 @@ namespace Luma.Setup.Mockup
             dc.DrawImage(_staticBgLayer, new Rect(-520, -245, 1040, 700));
 
             // 2) Corona rays: a slow continuous-rotation group for bursting ray motion.
-            dc.PushTransform(new RotateTransform((_time * 1.8 * _energy) % 360));
+            dc.PushTransform(new RotateTransform((_spinTime * 1.8) % 360));
             dc.PushTransform(new ScaleTransform(breathe, breathe));
             dc.DrawImage(_coronaRaysLayer, new Rect(-180, -180, 360, 360));
             dc.Pop();
@@ -497,7 +504,7 @@ namespace Luma.Setup.Mockup
             DrawSatellites(dc);
 
             // 5) Decorative orbital comet around the main ring.
-            double cometAngle = -1.0053096491487339 + (_time * 0.14 * _energy);
+            double cometAngle = -1.0053096491487339 + (_spinTime * 0.14);
             DrawOrbitComet(dc, 154, cometAngle);
 
             // 6) HUD reticle chasing the main orbit.
@@ -566,7 +573,7 @@ namespace Luma.Setup.Mockup
             dc.DrawEllipse(DeepCoreBrush, MidOrbitPen, p2, 11, 11);
             dc.DrawImage(_sparkGlowLayer, new Rect(p2.X - 6, p2.Y - 14, 20, 20));
 
-            double ang3 = -1.1938052083641213 + (_time * 0.05 * _energy);
+            double ang3 = -1.1938052083641213 + (_spinTime * 0.05);
             var p3 = new Point(Math.Cos(ang3) * 252, Math.Sin(ang3) * 252);
             dc.DrawImage(_sparkGlowLayer, new Rect(p3.X - 14, p3.Y - 14, 28, 28));
             dc.DrawEllipse(PaleGoldBrush, null, p3, 2.2, 2.2);
@@ -610,7 +617,7 @@ namespace Luma.Setup.Mockup
             for (int i = 0; i < _dust.Length; i++)
             {
                 var p = _dust[i];
-                double angle = p.Phase + _time * p.Speed * _energy;
+                double angle = p.Phase + _spinTime * p.Speed;
                 double radius = p.Radius + Math.Sin(_time * 0.9 + p.Wobble) * 5.5;
                 var point = new Point(Math.Cos(angle) * radius, Math.Sin(angle) * radius);
                 double opacity = p.Opacity * (0.45 + 0.55 * Math.Sin(_time * 2.1 + p.Wobble));
@@ -775,7 +782,7 @@ namespace Luma.Setup.Mockup
                 py + lx * sin + ly * cos);
 
             // The two brackets are mirrored so both open toward the inside of the arc.
-            double dir = isLeft ? 1 : -1;
+            double dir = isLeft ? -1 : 1;
             ctx.BeginFigure(Map(dir * 8, -9), isFilled: false, isClosed: false);
             ctx.LineTo(Map(-dir * 3, -9), isStroked: true, isSmoothJoin: false);
             ctx.LineTo(Map(-dir * 3, 9), isStroked: true, isSmoothJoin: false);
