@@ -504,7 +504,7 @@ namespace Luma.Setup.Mockup
             DrawSatellites(dc);
 
             // 5) Decorative orbital comet around the main ring.
-            double cometAngle = -1.0053096491487339 + (_spinTime * 0.14);
+            double cometAngle = -Math.PI * 0.32 + (_spinTime * 0.14);
             DrawOrbitComet(dc, 154, cometAngle);
 
             // 6) HUD reticle chasing the main orbit.
@@ -515,7 +515,7 @@ namespace Luma.Setup.Mockup
 
             // 8) Corona hotspot flare: an intense knot of plasma on the rim,
             // with a highlight streak across the scene.
-            double hotAngle = -0.6632251157578452 + Math.Sin(_time * 0.45) * 0.03;
+            double hotAngle = (-38 * Math.PI) / 180 + Math.Sin(_time * 0.45) * 0.03;
             // 78.5 puts the hotspot right on the 78 disk rim.
             var hotspot = new Point(Math.Cos(hotAngle) * 78.5, Math.Sin(hotAngle) * 78.5);
             double flare = 0.88 + 0.12 * Math.Sin(_time * 2.4);
@@ -562,18 +562,18 @@ namespace Luma.Setup.Mockup
         private void DrawSatellites(DrawingContext dc)
         {
             // Secondary satellite 1.
-            double ang1 = 2.9530970943744053 + Math.Sin(_time * 0.22) * 0.08;
+            double ang1 = Math.PI * 0.94 + Math.Sin(_time * 0.22) * 0.08;
             var p1 = new Point(Math.Cos(ang1) * 252, Math.Sin(ang1) * 252);
             dc.DrawEllipse(DeepCoreBrush, MidOrbitPen, p1, 9.5, 9.5);
             dc.DrawEllipse(null, ThinOrbitPen, p1, 14.5, 14.5);
 
             // Secondary satellite 2 + trailing ion spark.
-            double ang2 = 2.858849314766712 - Math.Cos(_time * 0.16) * 0.06;
+            double ang2 = Math.PI * 0.91 - Math.Cos(_time * 0.16) * 0.06;
             var p2 = new Point(Math.Cos(ang2) * 358, Math.Sin(ang2) * 358);
             dc.DrawEllipse(DeepCoreBrush, MidOrbitPen, p2, 11, 11);
             dc.DrawImage(_sparkGlowLayer, new Rect(p2.X - 6, p2.Y - 14, 20, 20));
 
-            double ang3 = -1.1938052083641213 + (_spinTime * 0.05);
+            double ang3 = -Math.PI * 0.38 + (_spinTime * 0.05);
             var p3 = new Point(Math.Cos(ang3) * 252, Math.Sin(ang3) * 252);
             dc.DrawImage(_sparkGlowLayer, new Rect(p3.X - 14, p3.Y - 14, 28, 28));
             dc.DrawEllipse(PaleGoldBrush, null, p3, 2.2, 2.2);
